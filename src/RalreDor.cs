@@ -113,7 +113,7 @@ namespace RalreDor
             MinimumSize = new System.Drawing.Size(1000, 600);
             KeyPreview = true;
 
-            browser = new ChromiumWebBrowser(LauncherBootstrap.GameUrl)
+            browser = new ChromiumWebBrowser(Environment.GetEnvironmentVariable("RALREDOR_GAME_URL") ?? LauncherBootstrap.GameUrl)
             {
                 Dock = DockStyle.Fill
             };
