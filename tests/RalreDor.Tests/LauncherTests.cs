@@ -31,7 +31,7 @@ namespace RalreDor.Tests
         [Fact]
         public void PageEventsAreLogged()
         {
-            string url = RefusedUrl();
+            string url = UnusedPortUrl();
             var server = new HttpListener { Prefixes = { url } };
             server.Start();
             server.BeginGetContext(result =>
@@ -55,7 +55,7 @@ namespace RalreDor.Tests
         [Fact]
         public void RefusedPageShowsTheEscapedErrorPage()
         {
-            string url = RefusedUrl() + "?a=<b>&amp;\"c\"";
+            string url = UnusedPortUrl() + "?a=<b>&amp;\"c\"";
             using (LauncherForm form = Open(url, "title="))
             {
                 Assert.Contains("load-error=ConnectionRefused " + url, File.ReadAllText(logPath));
@@ -71,7 +71,7 @@ namespace RalreDor.Tests
         [Fact]
         public void DevToolsOpenOnF12AndCtrlShiftI()
         {
-            using (LauncherForm form = Open(RefusedUrl(), "title="))
+            using (LauncherForm form = Open(UnusedPortUrl(), "title="))
             {
                 Press(form, Keys.Control | Keys.I);
                 Assert.Null(DevTools());
@@ -86,7 +86,7 @@ namespace RalreDor.Tests
         [Fact]
         public void OnlyTheUsersCloseAsks()
         {
-            using (LauncherForm form = Open(RefusedUrl(), "title="))
+            using (LauncherForm form = Open(UnusedPortUrl(), "title="))
             {
                 Assert.Equal("asked=False cancel=False", Close(form, CloseReason.ApplicationExitCall, DialogResult.No));
                 Assert.Equal("asked=True cancel=True", Close(form, CloseReason.UserClosing, DialogResult.No));
@@ -108,7 +108,7 @@ namespace RalreDor.Tests
             return form;
         }
 
-        private static string RefusedUrl()
+        private static string UnusedPortUrl()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
