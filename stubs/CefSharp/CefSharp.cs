@@ -99,7 +99,7 @@ namespace CefSharp.WinForms
 
         public void LoadHtml(string html, string url)
         {
-            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs { IsLoading = true });
+            Loading(true);
             Display(url, html);
         }
 
@@ -126,7 +126,7 @@ namespace CefSharp.WinForms
 
             IsBrowserInitialized = true;
             IsBrowserInitializedChanged?.Invoke(this, EventArgs.Empty);
-            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs { IsLoading = true });
+            Loading(true);
             ThreadPool.QueueUserWorkItem(state => Load(address));
         }
 
@@ -161,7 +161,7 @@ namespace CefSharp.WinForms
                 var error = new LoadErrorEventArgs { Frame = new Frame { IsMain = true }, ErrorCode = Code((ex as WebException)?.Status), ErrorText = ex.Message, FailedUrl = url };
                 done = () =>
                 {
-                    LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs());
+                    Loading(false);
                     LoadError?.Invoke(this, error);
                 };
             }
@@ -203,8 +203,10 @@ namespace CefSharp.WinForms
             AddressChanged?.Invoke(this, new AddressChangedEventArgs { Address = url });
             Match title = Regex.Match(page, @"(?is)<title[^>]*>(.*?)</title>");
             TitleChanged?.Invoke(this, new TitleChangedEventArgs { Title = title.Success ? WebUtility.HtmlDecode(title.Groups[1].Value).Trim() : url });
-            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs());
+            Loading(false);
         }
+
+        private void Loading(bool isLoading) => LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs { IsLoading = isLoading });
 
         private static RichTextBox NewView()
         {
