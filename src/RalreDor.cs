@@ -179,7 +179,7 @@ namespace RalreDor
 
         private void HandleLoadError(object sender, LoadErrorEventArgs e)
         {
-            if (e.Frame.IsMain)
+            if (e.Frame.IsMain && e.ErrorCode != CefErrorCode.Aborted)
             {
                 File.AppendAllText(logPath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " load-error=" + e.ErrorCode + " " + e.FailedUrl + " " + e.ErrorText + Environment.NewLine);
                 browser.LoadHtml(

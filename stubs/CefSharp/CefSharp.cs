@@ -12,7 +12,7 @@ namespace CefSharp
 {
     public enum LogSeverity { Info }
 
-    public enum CefErrorCode { TimedOut = -7, Failed = -2, ConnectionRefused = -102, NameNotResolved = -105 }
+    public enum CefErrorCode { Aborted = -3, TimedOut = -7, Failed = -2, ConnectionRefused = -102, NameNotResolved = -105 }
 
     public interface IBrowserProcessHandler { }
 

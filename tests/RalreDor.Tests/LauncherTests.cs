@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using CefSharp;
 using Xunit;
 
 namespace RalreDor.Tests
@@ -59,6 +60,7 @@ namespace RalreDor.Tests
             using (LauncherForm form = Open(url, "title="))
             {
                 Assert.Contains("load-error=ConnectionRefused " + url, File.ReadAllText(logPath));
+                typeof(LauncherForm).GetMethod("HandleLoadError", Protected).Invoke(form, new object[] { null, new LoadErrorEventArgs { Frame = new Frame { IsMain = true }, ErrorCode = CefErrorCode.Aborted } });
                 string shown = form.Controls[0].Controls[0].Text;
                 Assert.Contains("Falha ao abrir a pagina", shown);
                 Assert.Contains("URL: " + url, shown);
